@@ -11,6 +11,7 @@ internal class Program
 
     private static async Task<int> Main(string[] args)
     {
+        Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
         var cleanupService = new CleanupUnusedFilesService(new FileSystemManager());
         using var mutex = new Mutex(true, "UpdaterSingleton", out var createdNew);
 
@@ -54,10 +55,10 @@ internal class Program
             Log.Information("💾 Creating backup...");
             CreateBackup(updateCacheDir, installRoot, backupDir);
 
+            await cleanupService.Cleanup(installRoot, updateCacheDir);
+
             Log.Information("🔄 Applying updates...");
             CopyAll(updateCacheDir, installRoot);
-
-            await cleanupService.Cleanup(installRoot, updateCacheDir);
 
             Log.Information("🧹 Cleaning temporary folders...");
             TryDeleteDirectory(updateCacheDir);
