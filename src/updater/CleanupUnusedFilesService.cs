@@ -13,7 +13,7 @@ internal class CleanupUnusedFilesService
         _fileSystemManager = fileSystemManager;
     }
 
-    internal async Task Cleanup(string baseDir, string updateCache)
+    internal async Task Cleanup(string baseDir, string updateCache, string backupDir)
     {
         foreach (var remoteManifestPath in _fileSystemManager.EnumerateFiles(updateCache, Program.ManifestFileName, SearchOption.AllDirectories))
         {
@@ -59,6 +59,7 @@ internal class CleanupUnusedFilesService
                     {
                         try
                         {
+                            _fileSystemManager.CopyFile(fullPath, Path.Combine(backupDir, Path.GetRelativePath(baseDir, fullPath)));
                             _fileSystemManager.DeleteFile(fullPath);
                             Log.Information("🧹 Unused file removed: {File}", relativeFile);
                         }

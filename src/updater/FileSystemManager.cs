@@ -13,5 +13,11 @@ internal class FileSystemManager : IFileSystemManager
 
     public Task<string> ReadAllText(string fileName) => File.ReadAllTextAsync(fileName);
 
+    public void CopyFile(string sourceFileName, string destFileName)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(destFileName)!);
+        File.Copy(sourceFileName, destFileName, true);
+    }
+
     public void DeleteFile(string fileName) => File.Delete(fileName);
 }

@@ -55,7 +55,7 @@ internal class Program
             Log.Information("💾 Creating backup...");
             CreateBackup(updateCacheDir, installRoot, backupDir);
 
-            await cleanupService.Cleanup(installRoot, updateCacheDir);
+            await cleanupService.Cleanup(installRoot, updateCacheDir, backupDir);
 
             Log.Information("🔄 Applying updates...");
             CopyAll(updateCacheDir, installRoot);

@@ -4,7 +4,7 @@ namespace Updater.Tests;
 public class CleanupUnusedFilesServiceTests
 {
     private static Task Cleanup(Install install) =>
-        new CleanupUnusedFilesService(new FileSystemManager()).Cleanup(install.Root, Path.Combine(install.Root, "update-cache"));
+        new CleanupUnusedFilesService(new FileSystemManager()).Cleanup(install.Root, Path.Combine(install.Root, "update-cache"), Path.Combine(install.Root, "backup"));
 
     [Fact]
     public async Task MatchesPathsAcrossSlashesAndCaseRelativeToEachManifest()

@@ -87,6 +87,9 @@ public class JobTests
         Assert.Equal(1, install.Update("app").Code); // no update-cache/
 
         install.Write("d", "a file where the update brings a folder");
+        install.Write("old.txt", "old");
+        install.Write("manifest.json", Install.ManifestJson("a.txt", "old.txt"));
+        install.Write("update-cache/manifest.json", Install.ManifestJson("a.txt", "d/x.txt"));
         install.Write("update-cache/a.txt", "new");
         install.Write("update-cache/d/x.txt", "new");
 
@@ -95,6 +98,7 @@ public class JobTests
         Assert.Equal(1, code);
         Assert.Contains("✅ Restore completed.", output);
         Assert.Equal("old", install.Read("a.txt"));
+        Assert.Equal("old", install.Read("old.txt"));
     }
 
     [Fact]

@@ -9,5 +9,7 @@ internal interface IFileSystemManager
 
     Task<string> ReadAllText(string fileName);
 
+    void CopyFile(string sourceFileName, string destFileName);
+
     void DeleteFile(string fileName);
 }
