@@ -1,6 +1,6 @@
 namespace Updater.Tests;
 
-/// <summary>The rules of job 2, through the real FileSystemManager on temporary folders.</summary>
+/// <summary>The cleanup rules, through the real FileSystemManager on temporary folders.</summary>
 public class CleanupUnusedFilesServiceTests
 {
     private static Task Cleanup(Install install) =>

@@ -2,11 +2,11 @@ using System.Diagnostics;
 
 namespace Updater.Tests;
 
-/// <summary>One test a job of ../shared/JOBS.md, each starting the built updater as a process.</summary>
-public class JobTests
+/// <summary>Each test starts the built updater as a process on a temporary install folder.</summary>
+public class ProgramTests
 {
     [Fact]
-    public void Job1_AppliesTheUpdateInItsOwnFolderWithBackupAndLog()
+    public void AppliesTheUpdateInItsOwnFolderWithBackupAndLog()
     {
         using var install = new Install();
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Updater.*").Concat(Directory.GetFiles(AppContext.BaseDirectory, "Serilog*.dll")))
@@ -32,7 +32,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_RemovesFilesTheNewManifestDrops()
+    public void RemovesFilesTheNewManifestDrops()
     {
         using var install = new Install();
         install.Write("manifest.json", Install.ManifestJson("lib/a.txt", "lib/old.txt"));
@@ -50,7 +50,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_TerminatesTheAppWhenItDoesNotCloseWithin5Seconds()
+    public void TerminatesTheAppWhenItDoesNotCloseWithin5Seconds()
     {
         using var install = new Install();
         install.Write("update-cache/a.txt", "new");
@@ -68,7 +68,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_RestartsTheAppWithTheRestartArguments()
+    public void RestartsTheAppWithTheRestartArguments()
     {
         using var install = new Install();
         install.Write("update-cache/a.txt", "new");
@@ -80,7 +80,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_RestoresTheBackupAndExits1OnError()
+    public void RestoresTheBackupAndExits1OnError()
     {
         using var install = new Install();
         install.Write("a.txt", "old");
@@ -102,7 +102,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_ShowsUsageWithoutUpdate()
+    public void ShowsUsageWithoutUpdate()
     {
         using var install = new Install();
 
@@ -114,7 +114,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_ASecondInstanceChangesNothing()
+    public void ASecondInstanceChangesNothing()
     {
         using var install = new Install();
         install.Write("update-cache/a.txt", "new");
